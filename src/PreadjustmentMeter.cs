@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Jaltelio.Common.CommonCore.Configuration;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
+using Jaltelio.Common.Logic.SoftwareAccessHelper;
+
+namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
+{
+    /// <summary>
+    /// Meter variant that resets the flow channels to defaults and then writes size-specific values
+    /// fetched from a service.
+    /// </summary>
+    public class PreadjustmentMeter : GenesisMeter
+    {
+        #region Settings
+
+        private settings mySettings = new settings();
+
+        public class settings
+        {
+
+            public int Metersize { get; set; } = 2;
+
+        }
+        #endregion
+
+        #region public functions
+
+        public void Preparation()
+        {
+            // Logs in first, before any register writes.
+            Login();
+            // 15625 is the default raw calibration factor, the same one CalibFactor treats as
+            // relative 1.0.
+            WriteRegister<int>(Register.Genesisflow.CalFactor1, (int)15625);
+            WriteRegister<int>(Register.Genesisflow.CalFactor2, (int)15625);
+            WriteRegister<int>(Register.Genesisflow.CalFactor3, (int)15625);
+            WriteRegister<int>(Register.Genesisflow.ZeroOffset1, 0);
+            WriteRegister<int>(Register.Genesisflow.ZeroOffset2, 0);
+            WriteRegister<int>(Register.Genesisflow.ZeroOffset3, 0);
+            WriteRegister<int>(Register.Genesisflow.LedMode, 6);
+            WriteRegister<int>(Register.Genesisflow.MeterSize, mySettings.Metersize);
+            // Calling GetHashCode on an int returns the int itself, so the query carries the meter
+            // size as it stands, e.g. MeterSize=2.
+            var getstring = $@"{ServiceUrls.GenesisFinalCheckServiceUrl()}GetMetersizeProgrammingData?MeterSize={mySettings.Metersize.GetHashCode().GetHashCode()}";
+
+            var response = LocalWebRequest.GetRequest(getstring);
+
+            var programmingData = JsonConvert.DeserializeObject<Dictionary<string, uint>>(response);
+
+            // Each key from the response is written as a register name. A null response makes
+            // programmingData null, and the loop then throws.
+            foreach (var values in programmingData)
+            {
+                WriteRegister(values.Key, values.Value);
+            }
+        }
+
+        public void RunAmp()
+        {
+            int i = 0;
+            while (i < 35) {
+                i++;
+	        }
+        }
+
+        #endregion
+    }
+}
