@@ -7,7 +7,6 @@ using Jaltelio.Common.Hardware.WaterMeter.Genesis.Applications;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisConfig;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.Consts;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
-using Jaltelio.Common.Hardware.WaterMeter.Genesis.DataPackages;
 using Jaltelio.Common.Hardware.WaterMeter.WaterMeterCore;
 
 namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore

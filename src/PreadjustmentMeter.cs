@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Jaltelio.Common.CommonCore.Configuration;
+using Jaltelio.Common.Hardware.Interfaces.Ports.PortCore;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
 using Jaltelio.Common.Logic.SoftwareAccessHelper;
 
@@ -22,6 +23,14 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             public int Metersize { get; set; } = 2;
 
         }
+        #endregion
+
+        #region Constructor
+
+        public PreadjustmentMeter(int slot, PortConfig port) : base(slot, port, true)
+        {
+        }
+
         #endregion
 
         #region public functions
