@@ -986,13 +986,11 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
         {
             if (_currentGenesis == null) return false;
 
-            var regotSingleRegisterFetcher = new List<RecoveryRegisterItem>();
-
             if (!BuildReadableRegisterDictionary(ref _finalRegisters)) return false;
 
             OnProcessUpdate?.Invoke(this, new ProcessExecEventArgs(Resources.StrReadRegister ?? "", 0, Resources.StrReadRegistersBeforeUpdate, null, StatusReturn.Undefined, null));
 
-            return ReadRegistersSet(ref regotSingleRegisterFetcher, cancellationToken);
+            return ReadRegistersSet(ref _finalRegisters, cancellationToken);
         }
 
         /// <summary>
