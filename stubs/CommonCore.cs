@@ -1,3 +1,5 @@
+// Working replacement for the maker's CommonCore library (status codes, service URLs), which
+// can't be had here.
 using System;
 
 namespace Jaltelio.Common.CommonCore.Consts

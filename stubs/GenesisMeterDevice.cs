@@ -49,7 +49,7 @@ namespace StandIns
         public bool IsLoggedOn { get; private set; }
 
         /// <summary> True while a request port holds the device open. </summary>
-        public bool IsConnected { get; set; }
+        public bool IsConnected { get; internal set; }
 
         #endregion
 

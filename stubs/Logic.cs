@@ -1,3 +1,5 @@
+// Working replacement for the maker's Logic libraries (web requests, programming parameters),
+// which can't be had here.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;

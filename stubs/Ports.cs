@@ -1,3 +1,5 @@
+// Working replacement for the maker's PortCore library: port settings and the request port,
+// which leads to the meter stand-in plugged in at its name.
 using System.IO;
 using StandIns;
 

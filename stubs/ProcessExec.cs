@@ -1,3 +1,5 @@
+// Working replacement for the maker's ProcessExec utilities (progress events), which can't be
+// had here.
 using System;
 using Jaltelio.Common.CommonCore.Consts;
 using Jaltelio.Common.Utils.ProcessExec.EventArguments;

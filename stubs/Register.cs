@@ -1,3 +1,5 @@
+// Working replacement for the maker's register name constants, for the registers that the
+// station code uses.
 namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers
 {
     /// <summary> Names of the registers that the station code uses, "APP_Name". </summary>

@@ -1,3 +1,4 @@
+// Working replacement for the maker's register conversions and range check.
 using System;
 using System.Buffers.Binary;
 using System.Linq;

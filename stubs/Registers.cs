@@ -1,3 +1,5 @@
+// Working replacement for the maker's register library (definitions, data types, the
+// configuration model), which can't be had here.
 using System;
 using System.Collections.Generic;
 using System.Linq;

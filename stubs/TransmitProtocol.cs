@@ -1,3 +1,4 @@
+// Working replacement for the maker's transmit protocol library, over the request port.
 using Jaltelio.Common.Hardware.Interfaces.Ports.PortCore;
 
 namespace Jaltelio.Common.Hardware.Interfaces.Protocols.TransmitProtocol

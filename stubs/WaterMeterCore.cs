@@ -1,3 +1,5 @@
+// Working replacement for the maker's water meter libraries (meter batch, process settings,
+// applications, static types), which can't be had here.
 using System;
 using System.Collections.Generic;
 

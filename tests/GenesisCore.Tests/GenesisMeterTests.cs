@@ -90,5 +90,23 @@ namespace GenesisCore.Tests
                 Assert.Equal(1, RegisterConverter.ByteArrayToValue<int>(device.Get(Register.Customer.RebootCount)));
             }
         }
+
+        [Fact]
+        public void RegionSizeAndLutCrcAreCheckedInTurn()
+        {
+            using (var meter = TestMeter.Open(out var device))
+            {
+                device.Set(Register.Genesisflow.MeterSize, new byte[] { (byte)MeterSize.DN50 });
+                device.Set(Register.Genesisflow.LookupFileCrc, new byte[] { 0x78, 0x56, 0x34, 0x12 });
+                meter.CheckRegionSizeLutCrc();
+
+                device.Set(Register.Genesisflow.LookupFileCrc, new byte[4]);
+                Assert.Contains("LUT CRC", Assert.Throws<ApplicationException>(meter.CheckRegionSizeLutCrc).Message);
+                device.Set(Register.Genesisflow.MeterSize, new byte[] { (byte)MeterSize.DNMAX });
+                Assert.Contains("meter size", Assert.Throws<ApplicationException>(meter.CheckRegionSizeLutCrc).Message);
+                device.Set(Register.System.Region, new byte[] { 2 });
+                Assert.Contains("region", Assert.Throws<ApplicationException>(meter.CheckRegionSizeLutCrc).Message);
+            }
+        }
     }
 }
