@@ -76,13 +76,13 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             IDictionary<string, AppSection> file;
             try
             {
-                // Invalid or null JSON becomes an empty dictionary, so a bad file silently gives
-                // no definitions instead of throwing.
+                // Null JSON becomes an empty dictionary; invalid JSON throws, so a bad file is not
+                // taken for one without definitions.
                 file = JsonConvert.DeserializeObject<IDictionary<string, AppSection>>(configurationJson, SerializerSettings) ?? new Dictionary<string, AppSection>();    //just to be sure to have an empty dictionary
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                file = new Dictionary<string, AppSection>();
+                throw new ApplicationException("Configuration JSON could not be read; " + e.Message, e);
             }
 
             foreach (var jsonEntry in file)

@@ -67,7 +67,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 // No recorded production charge is backfilled at 160 uAs per second, e.g. 1000 s
                 // gives 160000 uAs.
                 if (_powCorr.ProductionTotalUsedCharge_uAs == 0)
-                    _powCorr.ProductionTotalUsedCharge_uAs = (ulong)(_powCorr.ProductionTotalUsedSeconds_s * 160);
+                    _powCorr.ProductionTotalUsedCharge_uAs = (ulong)_powCorr.ProductionTotalUsedSeconds_s * 160;
 
 
                 // Modes 1..4 take precedence over 5..6 when actual and production modes disagree;
@@ -112,18 +112,18 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 // Other regions leave minimum and fixed estimates at whatever they held before.
                 if (_currentGenesis.Region == "NA")
                 {
-                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * 119);
-                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * 132);
+                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 119;
+                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 132;
                 }
                 else if (_currentGenesis.Region == "EMEA" && (radioState & 0x20) == 0x20)
                 {
-                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * 155);
-                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * 174);
+                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 155;
+                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 174;
                 }
                 else if (_currentGenesis.Region == "EMEA" && (radioState & 0x20) != 0x20)
                 {
-                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * 136);
-                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * 153);
+                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 136;
+                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 153;
                 }
 
                 // Clamped at zero because the ulong subtraction would wrap.

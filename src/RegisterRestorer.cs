@@ -645,7 +645,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             
             _currentGenesis?.Logout();
             
-            return StatusReturn.Success;
+            return cancellationToken.IsCancellationRequested ? StatusReturn.Failure : StatusReturn.Success;
         }
         
 
@@ -768,8 +768,18 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                                     }
                                     else if (registerDefinition.DataType.Name.Equals("Int64"))
                                     {
-                                        valueTar = RegisterConverter.ByteArrayToValue<uint>(registerTargetValue);
-                                        valueAct = RegisterConverter.ByteArrayToValue<uint>(registerActualValue);
+                                        valueTar = RegisterConverter.ByteArrayToValue<long>(registerTargetValue);
+                                        valueAct = RegisterConverter.ByteArrayToValue<long>(registerActualValue);
+                                    }
+                                    else if (registerDefinition.DataType.Name.Equals("UInt16"))
+                                    {
+                                        valueTar = RegisterConverter.ByteArrayToValue<ushort>(registerTargetValue);
+                                        valueAct = RegisterConverter.ByteArrayToValue<ushort>(registerActualValue);
+                                    }
+                                    else if (registerDefinition.DataType.Name.Equals("Int16"))
+                                    {
+                                        valueTar = RegisterConverter.ByteArrayToValue<short>(registerTargetValue);
+                                        valueAct = RegisterConverter.ByteArrayToValue<short>(registerActualValue);
                                     }
                                     else if (registerDefinition.DataType.Name.Equals("Byte"))
                                     {
@@ -857,7 +867,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 }
             }
 
-            return allRegisterMatched;
+            return allRegisterMatched && !cancellationToken.IsCancellationRequested;
         }
 
         /// <summary>
@@ -1079,7 +1089,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             }
 
             _currentGenesis.Logout();
-            return true;
+            return !cancellationToken.IsCancellationRequested;
         }
     }
 }

@@ -28,13 +28,11 @@ namespace GenesisCore.Tests
         }
 
         [Fact]
-        public void InvalidJsonGivesNoDefinitions()
+        public void InvalidJsonThrows()
         {
             var reader = new GenesisConfigurationReader();
-            reader.BuildRegisterList("{ not json");
 
-            Assert.Empty(reader.ConfigApplicationDefinitions);
-            Assert.Empty(reader.ConfigRegistersDefinitions);
+            Assert.Throws<ApplicationException>(() => reader.BuildRegisterList("{ not json"));
         }
 
         [Fact]

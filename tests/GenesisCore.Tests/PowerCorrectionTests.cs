@@ -59,7 +59,7 @@ namespace GenesisCore.Tests
         [Fact]
         public void NaMeterBelowTheMinimumGetsTheMinimum()
         {
-            using (var meter = Meter(out var device, 1, 5, false, 1000, 200000))
+            using (var meter = Meter(out var device, 1, 5, false, 40000000, 200000))
             {
                 var powCorr = new PowerCorrection { ProductionPulseAdapterIsInstalled = true };
                 var calc = new PowerCorrectionCalc(meter, powCorr);
@@ -67,7 +67,7 @@ namespace GenesisCore.Tests
                 Assert.True(calc.PowerCorrEstimation());
                 Assert.Equal(0ul, powCorr.CorrectedTotalUsedCharge_uAs);
                 Assert.True(calc.CorrectPowerConsumption());
-                Assert.Equal(119000ul, RegisterConverter.ByteArrayToValue<ulong>(device.Get(Register.Powermon.BatteryDrainedLoad)));
+                Assert.Equal(4760000000ul, RegisterConverter.ByteArrayToValue<ulong>(device.Get(Register.Powermon.BatteryDrainedLoad)));
             }
         }
     }

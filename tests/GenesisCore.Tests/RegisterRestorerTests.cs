@@ -98,15 +98,38 @@ namespace GenesisCore.Tests
             {
                 var restorer = Programmed(meter);
                 device.Set("CUSTOMER_AlarmEnableMask", new byte[] { 1, 0, 0, 0 });
+                device.Set(Register.Genesisflow.CalFactor1, new byte[] { 0x46, 0x3E });
 
                 restorer.FinalReadRegisters(CancellationToken.None);
                 Assert.False(restorer.CompareRegisters(restorer.RecoveryRegisters, CancellationToken.None));
-                Assert.Equal("CUSTOMER_AlarmEnableMask", Assert.Single(restorer.FailedComparisonRegisters).RegisterIdent);
+                Assert.Equal(new[] { "CUSTOMER_AlarmEnableMask", Register.Genesisflow.CalFactor1 }, restorer.FailedComparisonRegisters.Select(r => r.RegisterIdent));
 
                 meter.Login();
                 meter.RebootGenesis();
                 Assert.True(restorer.RestoreAndCompareRegistersAfterReboot(CancellationToken.None));
                 Assert.Equal(AlarmMask, device.Get("CUSTOMER_AlarmEnableMask"));
+            }
+        }
+
+        [Fact]
+        public void CancelledProgrammingReadAndCompareAreNoSuccess()
+        {
+            var cancelled = new CancellationToken(true);
+            using (var meter = TestMeter.Open(out var device))
+            {
+                var restorer = new RegisterRestorer(meter);
+
+                Assert.Equal(StatusReturn.Failure, restorer.EolProgrammingRegisters(Parameters(), cancelled));
+                Assert.Empty(device.Get("CUSTOMER_AlarmEnableMask"));
+                Assert.False(restorer.ReadRegisters(cancelled));
+            }
+
+            using (var meter = TestMeter.Open(out _))
+            {
+                var restorer = Programmed(meter);
+
+                Assert.True(restorer.FinalReadRegisters(CancellationToken.None));
+                Assert.False(restorer.CompareRegisters(restorer.RecoveryRegisters, cancelled));
             }
         }
 
