@@ -18,7 +18,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.Consts
         /// <summary>
         /// The test mode
         /// </summary>
-        FlowTestData = LedMode.FlowTestAndCalibData - 2,
+        FlowTestData = 4,
 
         /// <summary>
         /// The calib data mode
@@ -28,7 +28,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.Consts
         /// <summary>
         /// The off mode
         /// </summary>
-        Off = LedMode.CalibData - @CalibData,
+        Off = 0,
 
         /// <summary>The unknown led mode, needed by interface</summary>
         Unknown = -1

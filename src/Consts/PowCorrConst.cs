@@ -9,7 +9,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.Consts
         /// <summary> fw version threshold for power correction on EMEA</summary>
         public const uint EmeaFwThresholdForPowCorr = 0x1300;
         /// <summary> fw version threshold for power correction on NA FPS</summary>
-        public const uint NaFNaFwThresholdForPowCorr = 0x2006;
+        public const uint NaFwThresholdForPowCorr = 0x2006;
 
         /// <summary> min NA current value</summary>
         public const double MinNaCurrent_uA = 119;
@@ -35,13 +35,13 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.Consts
         //-----------------------------------------------------------------------------
 
         /// <summary> constant for report length in mode 1 to 4 and meter parity flag=0 </summary>
-        public const uint PulseReportLengthMode1To4Even0 = 180u / 22;
+        public const uint PulseReportLengthMode1To4Even0 = 8;
         /// <summary> constant for report length in mode 1 to 4 and meter parity flag=1  </summary>
-        public const uint PulseReportLengthMode1To4Even1 = 222u / 22;
+        public const uint PulseReportLengthMode1To4Even1 = 10;
         /// <summary> constant for report length in mode 5\6 and meter parity flag=0 </summary>
-        public const uint PulseReportLengthMode5To6Even0 = 136u / 22;
+        public const uint PulseReportLengthMode5To6Even0 = 6;
         /// <summary> constant for report length in mode 5\6 and meter parity flag=1  </summary>
-        public const uint PulseReportLengthMode5To6Even1 = 180u / 22;
+        public const uint PulseReportLengthMode5To6Even1 = 8;
 
         /// <summary> TF_X mode constant =32</summary>
         public const byte AlrenoRadioSystemStateTfXModeMask = 0x20;
