@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.Consts;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
 
 namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
@@ -67,7 +68,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 // No recorded production charge is backfilled at 160 uAs per second, e.g. 1000 s
                 // gives 160000 uAs.
                 if (_powCorr.ProductionTotalUsedCharge_uAs == 0)
-                    _powCorr.ProductionTotalUsedCharge_uAs = (ulong)_powCorr.ProductionTotalUsedSeconds_s * 160;
+                    _powCorr.ProductionTotalUsedCharge_uAs = (ulong)(_powCorr.ProductionTotalUsedSeconds_s * PowCorrConst.FixProductionCurrent_uA);
 
 
                 // Modes 1..4 take precedence over 5..6 when actual and production modes disagree;
@@ -75,17 +76,17 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 if ((_powCorr.ActualPulseMode >= 1 && _powCorr.ActualPulseMode <= 4) ||
                     (_powCorr.ProductionPulseMode >= 1 && _powCorr.ProductionPulseMode <= 4))
                 {
-                    _powCorr.PulseReportLength = 8; // byte
+                    _powCorr.PulseReportLength = PowCorrConst.PulseReportLengthMode1To4Even0; // byte
 
-                    if (_powCorr.ActualPulseEvenDistribution) _powCorr.PulseReportLength = 10; // byte
+                    if (_powCorr.ActualPulseEvenDistribution) _powCorr.PulseReportLength = PowCorrConst.PulseReportLengthMode1To4Even1; // byte
                 }
 
                 else if ((_powCorr.ActualPulseMode >= 5 && _powCorr.ActualPulseMode <= 6) ||
                          (_powCorr.ProductionPulseMode >= 5 && _powCorr.ProductionPulseMode <= 6))
                 {
-                    _powCorr.PulseReportLength = 6; // byte
+                    _powCorr.PulseReportLength = PowCorrConst.PulseReportLengthMode5To6Even0; // byte
 
-                    if (_powCorr.ActualPulseEvenDistribution) _powCorr.PulseReportLength = 8; // byte
+                    if (_powCorr.ActualPulseEvenDistribution) _powCorr.PulseReportLength = PowCorrConst.PulseReportLengthMode5To6Even1; // byte
                 }
 
                 _powCorr.OverestimatedTotalUsedCharge_uAs = 0;
@@ -95,7 +96,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 {
                     // Example: 8-byte reports over 1000 post-production seconds give (ulong)(8 *
                     // 45.453 * 1000) = 363624 uAs.
-                    _powCorr.OverestimatedTotalUsedCharge_uAs = (ulong)(_powCorr.PulseReportLength * 45.453 * _powCorr.PostProductionTotalUsedSeconds_s);
+                    _powCorr.OverestimatedTotalUsedCharge_uAs = (ulong)(_powCorr.PulseReportLength * PowCorrConst.PulseReportLengthEstimate_uA * _powCorr.PostProductionTotalUsedSeconds_s);
                 }
 
                 // Actual radio state wins over production; with neither known, 0 is used, which
@@ -112,18 +113,18 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 // Other regions leave minimum and fixed estimates at whatever they held before.
                 if (_currentGenesis.Region == "NA")
                 {
-                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 119;
-                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 132;
+                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * PowCorrConst.MinNaCurrent_uA);
+                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * PowCorrConst.FixNaCurrent_uA);
                 }
-                else if (_currentGenesis.Region == "EMEA" && (radioState & 0x20) == 0x20)
+                else if (_currentGenesis.Region == "EMEA" && (radioState & PowCorrConst.AlrenoRadioSystemStateTfXModeMask) == PowCorrConst.AlrenoRadioSystemStateTfXModeMask)
                 {
-                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 155;
-                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 174;
+                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * PowCorrConst.MinEmeaRadioTfxModeCurrent_uA);
+                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * PowCorrConst.FixEmeaRadioTfxModeCurrent_uA);
                 }
-                else if (_currentGenesis.Region == "EMEA" && (radioState & 0x20) != 0x20)
+                else if (_currentGenesis.Region == "EMEA" && (radioState & PowCorrConst.AlrenoRadioSystemStateTfXModeMask) != PowCorrConst.AlrenoRadioSystemStateTfXModeMask)
                 {
-                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 136;
-                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)_powCorr.ActualTotalUsedSeconds_s * 153;
+                    _powCorr.MinimumTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * PowCorrConst.MinEmeaRadioRfModeCurrent_uA);
+                    _powCorr.FixedEstimateTotalUsedCharge_uAs = (ulong)(_powCorr.ActualTotalUsedSeconds_s * PowCorrConst.FixEmeaRadioRfModeCurrent_uA);
                 }
 
                 // Clamped at zero because the ulong subtraction would wrap.
