@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Jaltelio.Common.CommonCore.Configuration;
 using Jaltelio.Common.Hardware.Interfaces.Ports.PortCore;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.Consts;
 using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
 using Jaltelio.Common.Logic.SoftwareAccessHelper;
 
@@ -41,19 +42,17 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             Login();
             // 15625 is the default raw calibration factor, the same one CalibFactor treats as
             // relative 1.0.
-            WriteRegister<int>(Register.Genesisflow.CalFactor1, (int)15625);
-            WriteRegister<int>(Register.Genesisflow.CalFactor2, (int)15625);
-            WriteRegister<int>(Register.Genesisflow.CalFactor3, (int)15625);
+            WriteRegister<int>(Register.Genesisflow.CalFactor1, 15625);
+            WriteRegister<int>(Register.Genesisflow.CalFactor2, 15625);
+            WriteRegister<int>(Register.Genesisflow.CalFactor3, 15625);
             WriteRegister<int>(Register.Genesisflow.ZeroOffset1, 0);
             WriteRegister<int>(Register.Genesisflow.ZeroOffset2, 0);
             WriteRegister<int>(Register.Genesisflow.ZeroOffset3, 0);
-            WriteRegister<int>(Register.Genesisflow.LedMode, 6);
+            WriteRegister<int>(Register.Genesisflow.LedMode, (int)LedMode.FlowTestAndCalibData);
             WriteRegister<int>(Register.Genesisflow.MeterSize, mySettings.Metersize);
-            // Calling GetHashCode on an int returns the int itself, so the query carries the meter
-            // size as it stands, e.g. MeterSize=2.
-            var getstring = $@"{ServiceUrls.GenesisFinalCheckServiceUrl()}GetMetersizeProgrammingData?MeterSize={mySettings.Metersize.GetHashCode().GetHashCode()}";
+            var url = $"{ServiceUrls.GenesisFinalCheckServiceUrl()}GetMetersizeProgrammingData?MeterSize={mySettings.Metersize}";
 
-            var response = LocalWebRequest.GetRequest(getstring);
+            var response = LocalWebRequest.GetRequest(url);
 
             var programmingData = JsonConvert.DeserializeObject<Dictionary<string, uint>>(response);
 
