@@ -253,11 +253,9 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 
                 var sortedProgParams = new List<ProgrammingParameters>();
 
-                foreach (var proPar in rawProgParams)
+                foreach (var actParam in rawProgParams)
                 {
-                    var actParam = proPar;
-
-                    if (string.IsNullOrEmpty(proPar.RegisterName)) return StatusReturn.Failure;
+                    if (string.IsNullOrEmpty(actParam.RegisterName)) return StatusReturn.Failure;
 
 
                     if (finalRegisters
@@ -296,21 +294,21 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                                  sortedProgParams.Any(a=>actParam.RegisterName.Equals(a.RegisterName) &&
                                                          a.Source == ProgrammingSource.VakoProgrammedCsdDefault))
                         {
-                            var iUpdate = sortedProgParams
+                            var replacedParam = sortedProgParams
                                 .LastOrDefault(a => actParam.RegisterName.Equals(a.RegisterName));
                             
-                            var x = new ReplaceVakoByCsd
+                            var replacement = new ReplaceVakoByCsd
                             {
                                 RegisterName = actParam.RegisterName, VakoValue = new List<byte>(), CsdValue = new List<byte>()
                             };
 
-                            if (iUpdate != null)
+                            if (replacedParam != null)
                             {
-                                x.VakoValue.AddRange(iUpdate.RegisterValue);
-                                x.CsdValue.AddRange(actParam.RegisterValue);
+                                replacement.VakoValue.AddRange(replacedParam.RegisterValue);
+                                replacement.CsdValue.AddRange(actParam.RegisterValue);
 
-                                replaceVakoByCsdList.Add(x);
-                                sortedProgParams.Remove(iUpdate);
+                                replaceVakoByCsdList.Add(replacement);
+                                sortedProgParams.Remove(replacedParam);
                                 sortedProgParams.Add(actParam);
                             }
                         }
@@ -330,21 +328,21 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                                  sortedProgParams.Any(a=>actParam.RegisterName.Equals(a.RegisterName) &&
                                                          a.Source == ProgrammingSource.VakoProgrammedCsdDefault))
                         {
-                            var iUpdate = sortedProgParams
+                            var replacedParam = sortedProgParams
                                 .LastOrDefault(a => actParam.RegisterName.Equals(a.RegisterName));
                             
-                            var x = new ReplaceVakoByCsd
+                            var replacement = new ReplaceVakoByCsd
                             {
                                 RegisterName = actParam.RegisterName, VakoValue = new List<byte>(), CsdValue = new List<byte>()
                             };
 
-                            if (iUpdate != null)
+                            if (replacedParam != null)
                             {
-                                x.VakoValue.AddRange(iUpdate.RegisterValue);
-                                x.CsdValue.AddRange(reversedArray);
+                                replacement.VakoValue.AddRange(replacedParam.RegisterValue);
+                                replacement.CsdValue.AddRange(reversedArray);
 
-                                replaceVakoByCsdList.Add(x);
-                                sortedProgParams.Remove(iUpdate);
+                                replaceVakoByCsdList.Add(replacement);
+                                sortedProgParams.Remove(replacedParam);
                                 
                                 sortedProgParams.Add(new ProgrammingParameters(actParam.RegisterName, 
                                     reversedArray,actParam.Source));
@@ -367,10 +365,10 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
                 if (sortedProgParams.Count > 0)
                 {
-                    foreach (var regsiterObject in sortedProgParams)
+                    foreach (var sortedParam in sortedProgParams)
                     {
                         var recoveryRegister =
-                            new RecoveryRegisterItem(regsiterObject.RegisterName, regsiterObject.RegisterValue, null);
+                            new RecoveryRegisterItem(sortedParam.RegisterName, sortedParam.RegisterValue, null);
                         
                         recoveryRegisters.Add(recoveryRegister);
                     }
@@ -493,19 +491,19 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             if (!fieldUpdate)
             {
                 finalizeProgRegList.AddRange(_finalizeProgrammingEol
-                    .Where(srr => meterRegisters.MeterRegisterDic
-                        .Any(x => x.Key.GetIdent().Contains(srr.RegisterIdent))));
+                    .Where(register => meterRegisters.MeterRegisterDic
+                        .Any(x => x.Key.GetIdent().Contains(register.RegisterIdent))));
             }
             
             finalizeProgRegList.AddRange(_finalizeProgrammingAll
-                .Where(srr => meterRegisters.MeterRegisterDic
-                    .Any(x => x.Key.GetIdent().Contains(srr.RegisterIdent))));
+                .Where(register => meterRegisters.MeterRegisterDic
+                    .Any(x => x.Key.GetIdent().Contains(register.RegisterIdent))));
 
             if (_currentGenesis.Region.Equals("EMEA"))
             {
                 finalizeProgRegList.AddRange(_finalizeProgrammingEmea
-                    .Where(srr => meterRegisters.MeterRegisterDic
-                        .Any(x => x.Key.GetIdent().Contains(srr.RegisterIdent))));
+                    .Where(register => meterRegisters.MeterRegisterDic
+                        .Any(x => x.Key.GetIdent().Contains(register.RegisterIdent))));
             }
 
             var cTotal = recoveryRegistersDb.Count > 0 ? recoveryRegistersDb.Count : 1;
@@ -564,7 +562,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 
                 _actualRegisterCtr++;
 
-                var status = (100d * _actualRegisterCtr / recRegistersCount);
+                var progress = (100d * _actualRegisterCtr / recRegistersCount);
                 
                 RegisterDefinition registerDefinition;
 
@@ -581,7 +579,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 if (registerDefinition == null)
                 {
                     OnProcessUpdate?.Invoke(this,new ProcessExecEventArgs(Resources.StrWriteRegister +
-                                                                          $" {_actualRegisterCtr} / {recRegistersCount}" , status, Resources.StrErrorMsgRegisterNotFound + " Register: " + recReg.RegisterIdent, null, StatusReturn.Undefined, null));
+                                                                          $" {_actualRegisterCtr} / {recRegistersCount}" , progress, Resources.StrErrorMsgRegisterNotFound + " Register: " + recReg.RegisterIdent, null, StatusReturn.Undefined, null));
                     
                     _currentGenesis?.Logout();
                     return StatusReturn.Failure;
@@ -594,14 +592,14 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                     continue;
                 }
 
-                var status1 = ValidateRegisterRange(recReg, registerDefinition, out string statusMessage);
+                var rangeStatus = ValidateRegisterRange(recReg, registerDefinition, out string statusMessage);
                 
-                if (status1 == StatusReturn.Failure)
+                if (rangeStatus == StatusReturn.Failure)
                 {
                     _currentGenesis.WriteLog(statusMessage);
                     
                     OnProcessUpdate?.Invoke(this,new ProcessExecEventArgs(Resources.StrWriteRegister +
-                                                                          $" {_actualRegisterCtr} / {recRegistersCount}" , status, statusMessage, null, StatusReturn.Undefined, null));
+                                                                          $" {_actualRegisterCtr} / {recRegistersCount}" , progress, statusMessage, null, StatusReturn.Undefined, null));
                     
                     _currentGenesis?.Logout();
                     return StatusReturn.Failure;
@@ -613,7 +611,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 if (!_currentGenesis.WriteRegister(recReg.RegisterIdent, recReg.WriteValue, true, false, 4))
                 {
                     OnProcessUpdate?.Invoke(this,new ProcessExecEventArgs(Resources.StrWriteRegister +
-                                                                          $" {_actualRegisterCtr} / {recRegistersCount}" , status, Resources.StrErrorMsgRegisterWrite + $" Register: {recReg.RegisterIdent}" , null, StatusReturn.Undefined, null));
+                                                                          $" {_actualRegisterCtr} / {recRegistersCount}" , progress, Resources.StrErrorMsgRegisterWrite + $" Register: {recReg.RegisterIdent}" , null, StatusReturn.Undefined, null));
                     _currentGenesis?.Logout();
                     return StatusReturn.Failure;
                 }
@@ -632,7 +630,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 {
                     var resultText = Resources.StrWriteRegister + ": " + contentText + " ";
                     OnProcessUpdate?.Invoke(this,new ProcessExecEventArgs(Resources.StrWriteRegister +
-                                                                          $" {_actualRegisterCtr} / {recRegistersCount}" , status, resultText, null, StatusReturn.Undefined, null));
+                                                                          $" {_actualRegisterCtr} / {recRegistersCount}" , progress, resultText, null, StatusReturn.Undefined, null));
                 }
 
 
@@ -709,7 +707,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             {
                 _actualRegisterCtr++;
 
-                var status = (100d * _actualRegisterCtr / totalReg);
+                var progress = (100d * _actualRegisterCtr / totalReg);
 
                 RegisterDefinition registerDefinition = null;
 
@@ -738,7 +736,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
                         string resultText = "";
 
-                        var extreme = false;
+                        var withinTolerance = false;
 
                         var passed = false;
 
@@ -794,7 +792,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
                                     if (valueTar - 3 <= valueAct && valueTar + 3 >= valueAct)
                                     {
-                                        extreme = true;
+                                        withinTolerance = true;
                                     }
                                 }
                                 else
@@ -817,7 +815,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                             resultText = RegisterConverter.GetRegisterContentText(registerDefinition, registerTargetValue);
 
 
-                            if (registerActualValue != null && (passed || extreme))
+                            if (registerActualValue != null && (passed || withinTolerance))
                             {
                                 resultText += " - " + Resources.StrRegisterCompareSucceeded;
                             }
@@ -853,7 +851,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
                             if (!string.IsNullOrEmpty(resultText))
                             {
-                                OnProcessUpdate?.Invoke(this, new ProcessExecEventArgs(Resources.StrRegisterCompare + $" {_actualRegisterCtr} / {totalReg}", status, resultMessage, null, passed || extreme ? StatusReturn.Success : StatusReturn.Failure, null));
+                                OnProcessUpdate?.Invoke(this, new ProcessExecEventArgs(Resources.StrRegisterCompare + $" {_actualRegisterCtr} / {totalReg}", progress, resultMessage, null, passed || withinTolerance ? StatusReturn.Success : StatusReturn.Failure, null));
                             }
                         }
 
@@ -963,7 +961,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
             var meterRegisters = _currentGenesis.GetConfigRegistersDefinitions();
 
-            foreach (var pR in meterRegisters.MeterRegisterDic
+            foreach (var entry in meterRegisters.MeterRegisterDic
                 .Where(r => r.Key.RegisterDetail
                         .Version.First.HasValue && 
                                 r.Key.RegisterDetail.Version.Last.HasValue && 
@@ -975,9 +973,9 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                             && _excludedFromReadParameters.All(regName => regName != r.Key.GetIdent())))
             {
                 
-                var name = pR.Key.GetIdent();
+                var name = entry.Key.GetIdent();
 
-                registers.Add(new RecoveryRegisterItem(name, pR.Value, null));
+                registers.Add(new RecoveryRegisterItem(name, entry.Value, null));
             }
 
             registers.Sort((a, b) => string.Compare(a.RegisterIdent, b.RegisterIdent, StringComparison.Ordinal));
@@ -1040,7 +1038,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
                 var registerDefinition = meterRegisters.GetRegisterDefinitionByName(regName);
                 var register = registers.FirstOrDefault(reg => reg.RegisterIdent.Equals(regName));
-                var status = (100d * _actualRegisterCtr / totalReg);
+                var progress = (100d * _actualRegisterCtr / totalReg);
 
                 try
                 {
@@ -1076,7 +1074,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                     finally
                     {
                         var resultText = Resources.StrReadRegister + ": " + contentText + " ";
-                        OnProcessUpdate?.Invoke(this, new ProcessExecEventArgs(Resources.StrReadRegister + $" {_actualRegisterCtr} / {totalReg}", status, resultText, null, StatusReturn.Undefined, null));
+                        OnProcessUpdate?.Invoke(this, new ProcessExecEventArgs(Resources.StrReadRegister + $" {_actualRegisterCtr} / {totalReg}", progress, resultText, null, StatusReturn.Undefined, null));
                     }
 
 
