@@ -186,13 +186,13 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
         /// </summary>
         private static Type GetType(string value)
         {
-            var small = value.ToLower();
+            var lowerValue = value.ToLower();
 
             // Lets names such as uint128_t reach the ByteArray case, matching the width parsing in
             // GetSize.
-            if (small.Contains("uint") && small.Contains("_t"))
+            if (lowerValue.Contains("uint") && lowerValue.Contains("_t"))
             {
-                switch (small)
+                switch (lowerValue)
                 {
                     case "uint8_t":
                         return typeof(byte);
@@ -207,7 +207,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 }
             }
 
-            switch (small)
+            switch (lowerValue)
             {
                 case "bool_t":
                     return typeof(bool);
@@ -239,11 +239,11 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
         /// </summary>
         private static int GetSize(string value)
         {
-            var small = value.ToLower();
+            var lowerValue = value.ToLower();
 
-            if (small.Contains("uint") && small.Contains("_t"))
+            if (lowerValue.Contains("uint") && lowerValue.Contains("_t"))
             {
-                switch (small)
+                switch (lowerValue)
                 {
                     case "uint8_t":
                         return 1;
@@ -257,17 +257,17 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
                         // The width comes from the digits in the name, e.g. "uint128_t" gives 128
                         // / 8 = 16. Digits that do not parse fall through to the throw.
-                        var sizeStr = Regex.Replace(small, "[^0-9]", string.Empty);
+                        var sizeStr = Regex.Replace(lowerValue, "[^0-9]", string.Empty);
                         if (int.TryParse(sizeStr, out var sizeInt))
                             return sizeInt / 8;
 
                         break;
                 }
 
-                throw new Exception("Data size " + small + " cannot be converted!");
+                throw new Exception("Data size " + lowerValue + " cannot be converted!");
             }
 
-            switch (small)
+            switch (lowerValue)
             {
                 case "bool_t":
                     return 1;

@@ -108,7 +108,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             StopPortScan = false;
 
             // attempt to find one port
-            for (var token = listPortNames.Count - 1; token >= 0; token--)
+            for (var portIndex = listPortNames.Count - 1; portIndex >= 0; portIndex--)
             {
                 // StopPortScan can be set from outside while scanning to end the loop before the
                 // next port.
@@ -119,7 +119,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
                 ++ActualPortCtr;
 
-                serialPort.PortName = listPortNames[token];
+                serialPort.PortName = listPortNames[portIndex];
                 // Guards against dividing by zero when there are no ports. With 4 ports, the
                 // second attempt reports 50.
                 var progress = 100d * ActualPortCtr / (NumberOfPorts > 0 ? NumberOfPorts: 1);
@@ -192,8 +192,8 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
                 if (!config.Any(c => c.Slot == slot && c.Request.PortName == AutoDetectedPortName))
                 {
                     config.Add(new SlotConfig() {Slot = slot, Request = port});
-                    var json2 = JsonConvert.SerializeObject(config);
-                    if(portConfigFilePathName != null) File.WriteAllText(portConfigFilePathName, json2);
+                    var json = JsonConvert.SerializeObject(config);
+                    if(portConfigFilePathName != null) File.WriteAllText(portConfigFilePathName, json);
                 }
 
                 break;
