@@ -60,9 +60,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
         /// </summary>
         public double GetRelativeCalibFactor()
         {
-            double result;
-
-            result = GetMeterRawCalibFactor();
+            double result = GetMeterRawCalibFactor();
 
             // In case of calib factor devide by default value
             var calibFactorRawMeterDefault = GetMeterRawCalibFactorDefault();
