@@ -76,7 +76,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
         /// <summary> Gets or sets the metrology upgrade permission. </summary>
         byte MetrologyUpgradePermission { get; set; }
 
-        /// <summary> Gets or sets the number of orders. </summary>
+        /// <summary> Gets or sets the order number. </summary>
         int OrderNumber { get; set; }
 
         /// <summary> Gets or sets the radio address. </summary>
