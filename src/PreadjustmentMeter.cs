@@ -58,9 +58,9 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
 
             // Each key from the response is written as a register name. A null response makes
             // programmingData null, and the loop then throws.
-            foreach (var values in programmingData)
+            foreach (var entry in programmingData)
             {
-                WriteRegister(values.Key, values.Value);
+                WriteRegister(entry.Key, entry.Value);
             }
         }
 
